@@ -1,0 +1,84 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Xml;
+using Xunit;
+
+// Each test runs the built program as a user runs it: under mono, in a new folder that holds the
+// store file outlook.xml.
+public class ProgramTests
+{
+    const string PhotoLookup = "Blocked on Debian's Mono 6.8: File.Exists ignores MONO_IOMAP, so photo.automatch's backslash paths never match (see README)";
+
+    static string NewFolder(string store)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "outlook.xml"), store);
+        return folder;
+    }
+
+    static string Run(string folder, string input, out string error, string arguments)
+    {
+        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookContactsPhotoImport.exe") + "\" " + arguments);
+        start.WorkingDirectory = folder;
+        start.UseShellExecute = false;
+        start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
+        start.EnvironmentVariables["MONO_IOMAP"] = "all";
+        start.EnvironmentVariables["OUTLOOK_STORE"] = "outlook.xml";
+        using (Process program = Process.Start(start))
+        {
+            program.StandardInput.Write(input);
+            program.StandardInput.Close();
+            var errorText = program.StandardError.ReadToEndAsync();
+            string output = program.StandardOutput.ReadToEnd();
+            program.WaitForExit();
+            error = errorText.Result;
+            return output;
+        }
+    }
+
+    static XmlNodeList Contacts(string folder)
+    {
+        XmlDocument store = new XmlDocument();
+        store.Load(Path.Combine(folder, "outlook.xml"));
+        return store.SelectNodes("//contact");
+    }
+
+    [Fact(Skip = PhotoLookup)]
+    public void PhotoAttachesPicturesInAutomatchOrder()
+    {
+        string folder = NewFolder("<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\">"
+            + "<contact FirstName=\"Anna\" LastName=\"Rossi\"/>"
+            + "<contact FirstName=\"Marco\" LastName=\"Bianchi\"/>"
+            + "<contact LastName=\"Verdi\" CompanyName=\"ACME\"/>"
+            + "<contact FirstName=\"Luca\" LastName=\"Neri\" CompanyName=\" ACME \" Categories=\"Clients\"/>"
+            + "<contact FirstName=\"Sara\" LastName=\"Gallo\" Categories=\"Nobody; Clients ;VIP\"/>"
+            + "<contact FirstName=\"J?o\" LastName=\"Ro*s\\s\"/>"
+            + "</folder></store></outlook>");
+        Directory.CreateDirectory(Path.Combine(folder, "photos"));
+        foreach (string name in new[] { "Rossi Anna", "Anna Rossi", "Marco Bianchi", "Verdi", "ACME", "Clients", "VIP", "Ross Jo" })
+            File.WriteAllText(Path.Combine(folder, "photos", name + ".jpg"), "");
+
+        string error;
+        string output = Run(folder, "", out error, "photo photoFolder=photos contactsFolder=default");
+
+        Assert.Contains("Loading photo from [photos] to [\\\\Personal Folders\\Contacts](default)", output);
+        string[] expected = { "Rossi Anna", "Marco Bianchi", "Verdi", "ACME", "Clients", "Ross Jo" };
+        XmlNodeList contacts = Contacts(folder);
+        for (int i = 0; i < expected.Length; i++)
+            Assert.Equal("photos\\" + expected[i] + ".jpg", ((XmlElement)contacts[i]).GetAttribute("Picture"));
+        Assert.Equal("", error);
+    }
+
+    [Fact]
+    public void UnknownVerbPrintsUsageOnStandardError()
+    {
+        string error;
+        string output = Run(NewFolder("<outlook/>"), "", out error, "bogus");
+
+        Assert.Equal("", output);
+        Assert.Contains("usage:", error);
+        Assert.Contains(" photo [photoFolder=", error);
+    }
+}
