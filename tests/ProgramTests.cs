@@ -8,8 +8,6 @@ using Xunit;
 // store file outlook.xml.
 public class ProgramTests
 {
-    const string PhotoLookup = "Blocked on Debian's Mono 6.8: File.Exists ignores MONO_IOMAP, so photo.automatch's backslash paths never match (see README)";
-
     static string NewFolder(string store)
     {
         string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -45,7 +43,7 @@ public class ProgramTests
         return store.SelectNodes("//contact");
     }
 
-    [Fact(Skip = PhotoLookup)]
+    [Fact]
     public void PhotoAttachesPicturesInAutomatchOrder()
     {
         string folder = NewFolder("<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\">"
@@ -55,19 +53,25 @@ public class ProgramTests
             + "<contact FirstName=\"Luca\" LastName=\"Neri\" CompanyName=\" ACME \" Categories=\"Clients\"/>"
             + "<contact FirstName=\"Sara\" LastName=\"Gallo\" Categories=\"Nobody; Clients ;VIP\"/>"
             + "<contact FirstName=\"J?o\" LastName=\"Ro*s\\s\"/>"
+            + "<contact FirstName=\"Ugo\" LastName=\"Neri\" CompanyName=\"Zeta\" Picture=\"old.jpg\"/>"
             + "</folder></store></outlook>");
-        Directory.CreateDirectory(Path.Combine(folder, "photos"));
+        // Absolute: in File.Exists, Debian's Mono 6.8 maps the backslashes of an absolute path
+        // only, even with MONO_IOMAP=all.
+        string photos = Directory.CreateDirectory(Path.Combine(folder, "photos")).FullName;
         foreach (string name in new[] { "Rossi Anna", "Anna Rossi", "Marco Bianchi", "Verdi", "ACME", "Clients", "VIP", "Ross Jo" })
-            File.WriteAllText(Path.Combine(folder, "photos", name + ".jpg"), "");
+            File.WriteAllText(Path.Combine(photos, name + ".jpg"), "");
 
         string error;
-        string output = Run(folder, "", out error, "photo photoFolder=photos contactsFolder=default");
+        string output = Run(folder, "", out error, "photo photoFolder=" + photos + " contactsFolder=default");
 
-        Assert.Contains("Loading photo from [photos] to [\\\\Personal Folders\\Contacts](default)", output);
+        Assert.Contains("Loading photo from [" + photos + "] to [\\\\Personal Folders\\Contacts](default)", output);
         string[] expected = { "Rossi Anna", "Marco Bianchi", "Verdi", "ACME", "Clients", "Ross Jo" };
         XmlNodeList contacts = Contacts(folder);
         for (int i = 0; i < expected.Length; i++)
-            Assert.Equal("photos\\" + expected[i] + ".jpg", ((XmlElement)contacts[i]).GetAttribute("Picture"));
+            Assert.Equal(photos + "\\" + expected[i] + ".jpg", ((XmlElement)contacts[i]).GetAttribute("Picture"));
+        // Ugo has no matching file: he is reported, and his removed picture is not saved.
+        Assert.EndsWith("Adding photos...\n-(Neri Ugo)(Zeta)\n", output);
+        Assert.Equal("old.jpg", ((XmlElement)contacts[6]).GetAttribute("Picture"));
         Assert.Equal("", error);
     }
 
