@@ -76,6 +76,25 @@ public class ProgramTests
     }
 
     [Fact]
+    public void NoArgumentsUseTheFolderTypedAtThePrompt()
+    {
+        string folder = NewFolder("<outlook><store name=\"Personal Folders\">"
+            + "<folder name=\"Contacts\"><contact FirstName=\"Anna\" LastName=\"Rossi\"/></folder>"
+            + "<folder name=\"Friends\"><contact FirstName=\"Anna\" LastName=\"Rossi\"/></folder>"
+            + "</store></outlook>");
+        File.WriteAllText(Path.Combine(folder, "Rossi Anna.jpg"), "");
+
+        string error;
+        string output = Run(folder, "\\\\Personal Folders\\Friends\n", out error, "");
+
+        Assert.Contains("[\\\\Personal Folders]\n[\\\\Personal Folders\\Contacts]\n[\\\\Personal Folders\\Friends]\nContact Folder:", output);
+        Assert.Contains("] to [\\\\Personal Folders\\Friends](\\\\Personal Folders\\Friends)", output);
+        Assert.False(((XmlElement)Contacts(folder)[0]).HasAttribute("Picture"));
+        Assert.True(((XmlElement)Contacts(folder)[1]).HasAttribute("Picture"));
+        Assert.Equal("", error);
+    }
+
+    [Fact]
     public void UnknownVerbPrintsUsageOnStandardError()
     {
         string error;

@@ -67,15 +67,15 @@ namespace prinovex.contact
         }
         public void ImportPhotosFromFolder(string PhotoPath,string contactFolder)
         {
-            // An empty folder name lists the folders and prompts; the default folder is still what
-            // gets used below.
+            // An empty folder name lists the folders and prompts; the answer is the folder used
+            // below, and an end of input with no answer counts as empty.
             if (contactFolder == "") 
             {
                 Console.WriteLine("Searching Folder...");
                 OutlookPrintFolders();
 
                 Console.Write("Contact Folder:");
-                OutlookFolderChooser();
+                contactFolder = OutlookFolderChooser() ?? "";
             }
             Microsoft.Office.Interop.Outlook.MAPIFolder ContactFolder = null;
             // Both an empty name and the literal "default" select the default contacts folder.
