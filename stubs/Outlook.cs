@@ -14,6 +14,8 @@ namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlDefaultFolders { olFolderContacts = 10 }
 
+    public enum OlItemType { olContactItem = 2 }
+
     public interface _Application
     {
         NameSpace GetNamespace(string Type);
@@ -129,12 +131,18 @@ namespace Microsoft.Office.Interop.Outlook
             foreach (XmlElement contact in folder.element.SelectNodes("contact"))
                 yield return new ContactItem(folder, contact);
         }
+
+        // A new contact, unsaved: it reaches the folder at its first Save.
+        public object Add(object Type)
+        {
+            return new ContactItem(folder, null);
+        }
     }
 
     public class ContactItem
     {
         readonly MAPIFolder folder;
-        readonly XmlElement saved;
+        XmlElement saved;
         // The contact as it is edited; Save copies it to the file.
         readonly XmlElement edit;
 
@@ -142,8 +150,11 @@ namespace Microsoft.Office.Interop.Outlook
         {
             this.folder = folder;
             this.saved = saved;
-            edit = (XmlElement)saved.CloneNode(false);
+            edit = saved == null ? folder.element.OwnerDocument.CreateElement("contact") : (XmlElement)saved.CloneNode(false);
         }
+
+        // Given on the first Save.
+        public string EntryID => edit.GetAttribute("EntryID");
 
         public string FirstName { get { return edit.GetAttribute("FirstName"); } set { edit.SetAttribute("FirstName", value); } }
         public string LastName { get { return edit.GetAttribute("LastName"); } set { edit.SetAttribute("LastName", value); } }
@@ -168,6 +179,10 @@ namespace Microsoft.Office.Interop.Outlook
 
         public void Save()
         {
+            if (!edit.HasAttribute("EntryID"))
+                edit.SetAttribute("EntryID", Guid.NewGuid().ToString("N").ToUpperInvariant());
+            if (saved == null)
+                saved = (XmlElement)folder.element.AppendChild(edit.OwnerDocument.CreateElement("contact"));
             saved.RemoveAllAttributes();
             foreach (XmlAttribute attribute in edit.Attributes)
                 saved.SetAttribute(attribute.Name, attribute.Value);

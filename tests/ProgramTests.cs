@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using Xunit;
 
@@ -16,9 +17,11 @@ public class ProgramTests
         return folder;
     }
 
-    static string Run(string folder, string input, out string error, string arguments)
+    static string Run(string folder, string input, out string error, params string[] arguments)
     {
-        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookContactsPhotoImport.exe") + "\" " + arguments);
+        // Mono splits the command line as a shell does: in double quotes, "\" and "\\" escape.
+        string line = string.Join(" ", arguments.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""));
+        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookContactsPhotoImport.exe") + "\" " + line);
         start.WorkingDirectory = folder;
         start.UseShellExecute = false;
         start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
@@ -62,7 +65,7 @@ public class ProgramTests
             File.WriteAllText(Path.Combine(photos, name + ".jpg"), "");
 
         string error;
-        string output = Run(folder, "", out error, "photo photoFolder=" + photos + " contactsFolder=default");
+        string output = Run(folder, "", out error, "photo", "photoFolder=" + photos, "contactsFolder=default");
 
         Assert.Contains("Loading photo from [" + photos + "] to [\\\\Personal Folders\\Contacts](default)", output);
         string[] expected = { "Rossi Anna", "Marco Bianchi", "Verdi", "ACME", "Clients", "Ross Jo" };
@@ -85,13 +88,55 @@ public class ProgramTests
         File.WriteAllText(Path.Combine(folder, "Rossi Anna.jpg"), "");
 
         string error;
-        string output = Run(folder, "\\\\Personal Folders\\Friends\n", out error, "");
+        string output = Run(folder, "\\\\Personal Folders\\Friends\n", out error);
 
         Assert.Contains("[\\\\Personal Folders]\n[\\\\Personal Folders\\Contacts]\n[\\\\Personal Folders\\Friends]\nContact Folder:", output);
         Assert.Contains("] to [\\\\Personal Folders\\Friends](\\\\Personal Folders\\Friends)", output);
         Assert.False(((XmlElement)Contacts(folder)[0]).HasAttribute("Picture"));
         Assert.True(((XmlElement)Contacts(folder)[1]).HasAttribute("Picture"));
         Assert.Equal("", error);
+    }
+
+    [Fact]
+    public void SyncTwiceUpdatesWithoutDuplicates()
+    {
+        string folder = NewFolder("<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\"/><folder name=\"Friends\"/></store></outlook>");
+        string source = "<contacts><contact id=\"7\"><FirstName>Anna</FirstName><LastName>Rossi</LastName><CompanyName>ACME</CompanyName><Categories>Clients; VIP</Categories></contact>"
+            + "<contact id=\"8\"><FirstName>Marco</FirstName><LastName>Bianchi</LastName></contact></contacts>";
+        File.WriteAllText(Path.Combine(folder, "source.xml"), source);
+        string error;
+        Run(folder, "", out error, "sync", "source.xml", "\\\\Personal Folders\\Friends");
+        File.WriteAllText(Path.Combine(folder, "source.xml"), source.Replace("ACME", "ACME Srl"));
+
+        string output = Run(folder, "", out error, "sync", "source.xml", "\\\\Personal Folders\\Friends");
+
+        Assert.Equal("Loading contacts from [source.xml] to [\\\\Personal Folders\\Friends](\\\\Personal Folders\\Friends)\n", output);
+        XmlNodeList contacts = Contacts(folder);
+        Assert.Equal(2, contacts.Count);
+        Assert.Equal("Friends", contacts[0].ParentNode.Attributes["name"].Value);
+        Assert.Equal("ACME Srl", ((XmlElement)contacts[0]).GetAttribute("CompanyName"));
+        Assert.Equal("Bianchi", ((XmlElement)contacts[1]).GetAttribute("LastName"));
+        XmlDocument storage = new XmlDocument();
+        storage.Load(Path.Combine(folder, "storage.xml"));
+        Assert.Equal(2, storage.SelectNodes("/storage/contact").Count);
+        Assert.Equal(((XmlElement)contacts[1]).GetAttribute("EntryID"), ((XmlElement)storage.SelectSingleNode("/storage/contact[@id='8']")).GetAttribute("EntryID"));
+        Assert.Equal("", error);
+    }
+
+    [Fact]
+    public void SyncReportsAMissingSourceAndChangesNothing()
+    {
+        string store = "<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\"><contact FirstName=\"Anna\"/></folder></store></outlook>";
+        string folder = NewFolder(store);
+        string error;
+
+        string output = Run(folder, "", out error, "sync");
+
+        Assert.Equal("", output);
+        Assert.Contains("FileNotFoundException", error);
+        Assert.Contains("contacts.xml", error);
+        Assert.Equal(store, File.ReadAllText(Path.Combine(folder, "outlook.xml")));
+        Assert.False(File.Exists(Path.Combine(folder, "storage.xml")));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime;
 using System.IO;
@@ -14,8 +15,11 @@ namespace prinovex.contact
         Microsoft.Office.Interop.Outlook._Application appOutlook;
         Microsoft.Office.Interop.Outlook.NameSpace olNS;
         System.Xml.XmlDocument XMLGlobalStorage;
+        string XMLGlobalStorageFile;
+        System.Xml.XmlDocument XMLContacts;
         public sync(string GlobalStorage)
         {
+            XMLGlobalStorageFile = GlobalStorage;
             appOutlook = new Microsoft.Office.Interop.Outlook.Application();
             olNS = appOutlook.GetNamespace("MAPI");
             // Logon with an empty profile name and nulls uses the default profile or the session
@@ -30,17 +34,76 @@ namespace prinovex.contact
                 XMLGlobalStorage.Load(GlobalStorage);
             }
         }
+        // The source id that storage.xml links to the Outlook EntryID ID, "" when there is none.
         public string OutlookStorageToDB(string ID)
         {
+            foreach (XmlElement link in XMLGlobalStorage.GetElementsByTagName("contact"))
+            {
+                if (link.GetAttribute("EntryID") == ID)
+                {
+                    return link.GetAttribute("id");
+                }
+            }
             return "";
         }
         public void SyncContact(Microsoft.Office.Interop.Outlook.MAPIFolder Contacts)
         {
+            // The folder's contacts by the source id that they are linked to; contacts that the
+            // source doesn't list are left alone.
+            Dictionary<string, ContactItem> linked = new Dictionary<string, ContactItem>();
+            foreach (ContactItem olContact in Contacts.Items)
+            {
+                string id = OutlookStorageToDB(olContact.EntryID);
+                if (id != "")
+                {
+                    linked[id] = olContact;
+                }
+            }
+            if (XMLGlobalStorage.DocumentElement == null)
+            {
+                XMLGlobalStorage.AppendChild(XMLGlobalStorage.CreateElement("storage"));
+            }
+            foreach (XmlElement source in XMLContacts.SelectNodes("/contacts/contact"))
+            {
+                ContactItem olContact;
+                bool isNew = !linked.TryGetValue(source.GetAttribute("id"), out olContact);
+                if (isNew)
+                {
+                    olContact = (ContactItem)Contacts.Items.Add(OlItemType.olContactItem);
+                }
+                olContact.FirstName = source["FirstName"]?.InnerText ?? "";
+                olContact.LastName = source["LastName"]?.InnerText ?? "";
+                olContact.CompanyName = source["CompanyName"]?.InnerText ?? "";
+                olContact.Categories = source["Categories"]?.InnerText ?? "";
+                olContact.Save();
+                if (isNew)
+                {
+                    XmlElement link = XMLGlobalStorage.CreateElement("contact");
+                    link.SetAttribute("id", source.GetAttribute("id"));
+                    link.SetAttribute("EntryID", olContact.EntryID);
+                    XMLGlobalStorage.DocumentElement.AppendChild(link);
+                }
+            }
+            XMLGlobalStorage.Save(XMLGlobalStorageFile);
         }
 
-        public void SyncContacts(string ContactsFolder, string XMLContactSource)
+        public void SyncContacts(string XMLContactSource, string ContactsFolder)
         {
-
+            XMLContacts = new XmlDocument();
+            XMLContacts.XmlResolver = null;
+            try
+            {
+                XMLContacts.Load(XMLContactSource);
+            }
+            catch (System.Exception ex)
+            {
+                // A missing source or one that is not XML changes nothing.
+                Console.Error.WriteLine(ex.ToString());
+                return;
+            }
+            Microsoft.Office.Interop.Outlook.MAPIFolder ContactFolder = OutlookGetFolder(ContactsFolder);
+            Console.WriteLine("Loading contacts from [" + XMLContactSource + "] to [" + ContactFolder.FolderPath + "](" + ContactsFolder + ")");
+            SyncContact(ContactFolder);
         }
         public void OutlookPrintFolders()
         {
@@ -65,18 +128,8 @@ namespace prinovex.contact
 
             return choice;
         }
-        public void ImportPhotosFromFolder(string PhotoPath,string contactFolder)
+        Microsoft.Office.Interop.Outlook.MAPIFolder OutlookGetFolder(string contactFolder)
         {
-            // An empty folder name lists the folders and prompts; the answer is the folder used
-            // below, and an end of input with no answer counts as empty.
-            if (contactFolder == "") 
-            {
-                Console.WriteLine("Searching Folder...");
-                OutlookPrintFolders();
-
-                Console.Write("Contact Folder:");
-                contactFolder = OutlookFolderChooser() ?? "";
-            }
             Microsoft.Office.Interop.Outlook.MAPIFolder ContactFolder = null;
             // Both an empty name and the literal "default" select the default contacts folder.
             if (contactFolder == "" || contactFolder == "default")
@@ -102,6 +155,21 @@ namespace prinovex.contact
                     }
                 }
             }
+            return ContactFolder;
+        }
+        public void ImportPhotosFromFolder(string PhotoPath,string contactFolder)
+        {
+            // An empty folder name lists the folders and prompts; the answer is the folder used
+            // below, and an end of input with no answer counts as empty.
+            if (contactFolder == "") 
+            {
+                Console.WriteLine("Searching Folder...");
+                OutlookPrintFolders();
+
+                Console.Write("Contact Folder:");
+                contactFolder = OutlookFolderChooser() ?? "";
+            }
+            Microsoft.Office.Interop.Outlook.MAPIFolder ContactFolder = OutlookGetFolder(contactFolder);
 
             Console.WriteLine("Loading photo from [" + PhotoPath + "] to [" + ContactFolder.FolderPath+"](" + contactFolder + ")");
             
