@@ -19,7 +19,7 @@ public class ProgramTests
 
     static string Run(string folder, string input, out string error, params string[] arguments)
     {
-        // Mono splits the command line as a shell does: in double quotes, "\" and "\\" escape.
+        // Mono splits the command line as a shell does: in double quotes, a backslash escapes " and \.
         string line = string.Join(" ", arguments.Select(a => "\"" + a.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\""));
         ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OutlookContactsPhotoImport.exe") + "\" " + line);
         start.WorkingDirectory = folder;
@@ -58,8 +58,8 @@ public class ProgramTests
             + "<contact FirstName=\"J?o\" LastName=\"Ro*s\\s\"/>"
             + "<contact FirstName=\"Ugo\" LastName=\"Neri\" CompanyName=\"Zeta\" Picture=\"old.jpg\"/>"
             + "</folder></store></outlook>");
-        // Absolute: in File.Exists, Debian's Mono 6.8 maps the backslashes of an absolute path
-        // only, even with MONO_IOMAP=all.
+        // Absolute: with MONO_IOMAP=all, Debian's Mono 6.8 maps backslashes in File.Exists only in
+        // an absolute path.
         string photos = Directory.CreateDirectory(Path.Combine(folder, "photos")).FullName;
         foreach (string name in new[] { "Rossi Anna", "Anna Rossi", "Marco Bianchi", "Verdi", "ACME", "Clients", "VIP", "Ross Jo" })
             File.WriteAllText(Path.Combine(photos, name + ".jpg"), "");
