@@ -4,7 +4,7 @@
 // contacts in one XML file, named by the environment variable OUTLOOK_STORE, else outlook.xml in the
 // current directory:
 // <outlook><store name="Personal Folders"><folder name="Contacts"><contact FirstName="Anna"
-//   LastName="Rossi" CompanyName="ACME" Categories="Clients; VIP"/></folder></store></outlook>
+//   LastName="Rossi" CompanyName="ACME" Categories="Clients; VIP"/><distlist/></folder></store></outlook>
 using System;
 using System.Collections;
 using System.IO;
@@ -128,8 +128,8 @@ namespace Microsoft.Office.Interop.Outlook
 
         public IEnumerator GetEnumerator()
         {
-            foreach (XmlElement contact in folder.element.SelectNodes("contact"))
-                yield return new ContactItem(folder, contact);
+            foreach (XmlElement item in folder.element.SelectNodes("contact|distlist"))
+                yield return item.Name == "contact" ? new ContactItem(folder, item) : (object)new DistListItem();
         }
 
         // A new contact, unsaved: it reaches the folder at its first Save.
@@ -137,6 +137,11 @@ namespace Microsoft.Office.Interop.Outlook
         {
             return new ContactItem(folder, null);
         }
+    }
+
+    // A distribution list, an item of a contacts folder that is no contact.
+    public class DistListItem
+    {
     }
 
     public class ContactItem
