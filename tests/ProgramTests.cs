@@ -49,7 +49,7 @@ public class ProgramTests
     [Fact]
     public void PhotoAttachesPicturesInAutomatchOrder()
     {
-        string folder = NewFolder("<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\">"
+        string folder = NewFolder("<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\"><distlist/>"
             + "<contact FirstName=\"Anna\" LastName=\"Rossi\"/>"
             + "<contact FirstName=\"Marco\" LastName=\"Bianchi\"/>"
             + "<contact LastName=\"Verdi\" CompanyName=\"ACME\"/>"
@@ -95,12 +95,17 @@ public class ProgramTests
         Assert.False(((XmlElement)Contacts(folder)[0]).HasAttribute("Picture"));
         Assert.True(((XmlElement)Contacts(folder)[1]).HasAttribute("Picture"));
         Assert.Equal("", error);
+
+        output = Run(folder, "\\\\Personal Folders\\Nowhere\n", out error);
+
+        Assert.EndsWith("Contact Folder:", output);
+        Assert.Equal("Contacts folder not found: [\\\\Personal Folders\\Nowhere]\n", error);
     }
 
     [Fact]
     public void SyncTwiceUpdatesWithoutDuplicates()
     {
-        string folder = NewFolder("<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\"/><folder name=\"Friends\"/></store></outlook>");
+        string folder = NewFolder("<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\"/><folder name=\"Friends\"><distlist/></folder></store></outlook>");
         string source = "<contacts><contact id=\"7\"><FirstName>Anna</FirstName><LastName>Rossi</LastName><CompanyName>ACME</CompanyName><Categories>Clients; VIP</Categories></contact>"
             + "<contact id=\"8\"><FirstName>Marco</FirstName><LastName>Bianchi</LastName></contact></contacts>";
         File.WriteAllText(Path.Combine(folder, "source.xml"), source);
@@ -124,7 +129,7 @@ public class ProgramTests
     }
 
     [Fact]
-    public void SyncReportsAMissingSourceAndChangesNothing()
+    public void SyncReportsAMissingSourceOrFolderAndChangesNothing()
     {
         string store = "<outlook><store name=\"Personal Folders\"><folder name=\"Contacts\"><contact FirstName=\"Anna\"/></folder></store></outlook>";
         string folder = NewFolder(store);
@@ -135,6 +140,12 @@ public class ProgramTests
         Assert.Equal("", output);
         Assert.Contains("FileNotFoundException", error);
         Assert.Contains("contacts.xml", error);
+        File.WriteAllText(Path.Combine(folder, "contacts.xml"), "<contacts><contact id=\"7\"><FirstName>Anna</FirstName></contact></contacts>");
+
+        output = Run(folder, "", out error, "sync", "contacts.xml", "\\\\Personal Folders\\Nowhere");
+
+        Assert.Equal("", output);
+        Assert.Equal("Contacts folder not found: [\\\\Personal Folders\\Nowhere]\n", error);
         Assert.Equal(store, File.ReadAllText(Path.Combine(folder, "outlook.xml")));
         Assert.False(File.Exists(Path.Combine(folder, "storage.xml")));
     }

@@ -51,7 +51,7 @@ namespace prinovex.contact
             // The folder's contacts by the source id that they are linked to; contacts that the
             // source doesn't list are left alone.
             Dictionary<string, ContactItem> linked = new Dictionary<string, ContactItem>();
-            foreach (ContactItem olContact in Contacts.Items)
+            foreach (ContactItem olContact in Contacts.Items.OfType<ContactItem>())
             {
                 string id = OutlookStorageToDB(olContact.EntryID);
                 if (id != "")
@@ -102,6 +102,10 @@ namespace prinovex.contact
                 return;
             }
             Microsoft.Office.Interop.Outlook.MAPIFolder ContactFolder = OutlookGetFolder(ContactsFolder);
+            if (ContactFolder == null)
+            {
+                return;
+            }
             Console.WriteLine("Loading contacts from [" + XMLContactSource + "] to [" + ContactFolder.FolderPath + "](" + ContactsFolder + ")");
             SyncContact(ContactFolder);
         }
@@ -146,13 +150,17 @@ namespace prinovex.contact
                     {
                         Microsoft.Office.Interop.Outlook.MAPIFolder currentFolder = currentParentFolder.Folders[j];
                         // The match is exact and case-sensitive, and only two levels deep. When
-                        // several folders match, the last one wins; when none does, ContactFolder
-                        // stays null.
+                        // several folders match, the last one wins; when none does, that is
+                        // reported and ContactFolder stays null.
                         if (currentFolder.FullFolderPath == contactFolder)
                         {
                             ContactFolder = currentFolder;
                         }
                     }
+                }
+                if (ContactFolder == null)
+                {
+                    Console.Error.WriteLine("Contacts folder not found: [" + contactFolder + "]");
                 }
             }
             return ContactFolder;
@@ -170,14 +178,18 @@ namespace prinovex.contact
                 contactFolder = OutlookFolderChooser() ?? "";
             }
             Microsoft.Office.Interop.Outlook.MAPIFolder ContactFolder = OutlookGetFolder(contactFolder);
+            if (ContactFolder == null)
+            {
+                return;
+            }
 
             Console.WriteLine("Loading photo from [" + PhotoPath + "] to [" + ContactFolder.FolderPath+"](" + contactFolder + ")");
             
             Microsoft.Office.Interop.Outlook.Items outlookItems = ContactFolder.Items;
             Console.WriteLine("Adding photos...");
-            // Every item in the folder is cast to ContactItem, and each one is handed to
-            // photo.automatch together with the photo folder.
-            foreach (Microsoft.Office.Interop.Outlook.ContactItem contact in outlookItems)
+            // Every contact in the folder, other items such as distribution lists skipped, is
+            // handed to photo.automatch together with the photo folder.
+            foreach (Microsoft.Office.Interop.Outlook.ContactItem contact in outlookItems.OfType<Microsoft.Office.Interop.Outlook.ContactItem>())
             {
                 photo.automatch( (contact), PhotoPath);
             }
