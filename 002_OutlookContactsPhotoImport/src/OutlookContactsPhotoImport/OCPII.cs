@@ -35,7 +35,7 @@ namespace OutlookContactsPhotoImport {
 
         public void SyncContact(Microsoft.Office.Interop.Outlook.MAPIFolder Contacts) {
         }
-        public void SyncContacts(string ContactsFolder, string XMLContactSource) {
+        public void SyncContacts(string XMLContactSource, string ContactsFolder) {
         }
 
         public void OutlookPrintFolders() {
@@ -60,7 +60,7 @@ namespace OutlookContactsPhotoImport {
                 Console.WriteLine("Searching Folder...");
                 OutlookPrintFolders();
                 Console.Write("Contact Folder:");
-                OutlookFolderChooser();
+                contactFolder = OutlookFolderChooser() ?? "";
             }
             // find contacts folder
             MAPIFolder folder = null;
@@ -80,13 +80,17 @@ namespace OutlookContactsPhotoImport {
                     }
                 }
             }
+            if(folder == null) {
+                Console.Error.WriteLine("Contacts folder not found: [" + contactFolder + "]");
+                return;
+            }
             Console.WriteLine("Loading photo from [" + PhotoPath + "] to [" + folder.FolderPath + "](" + contactFolder + ")");
             Items items = folder.Items;
 
             // finally go through each item in the Contacts folder
             Console.WriteLine("Adding photos...");
-            // Each item in the folder is cast to ContactItem by the foreach.
-            foreach(ContactItem item in items) {
+            // Only the folder's contacts are taken; other items such as distribution lists are skipped.
+            foreach(ContactItem item in items.OfType<ContactItem>()) {
                 bool changed = false;
                 try {
                     // Any existing picture is removed before the lookup, so the picture is
