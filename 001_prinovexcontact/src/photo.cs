@@ -22,7 +22,7 @@ namespace prinovex.contact
 
             try
             {                
-                //c. photo per First and Last Name
+                // photo per First and Last Name
                 string szname = "";
 
 
@@ -68,7 +68,7 @@ namespace prinovex.contact
                     }
                 }
 
-                //d. photo per Company
+                // photo per Company
                 string company_name = "";
 
                 if (!hasPhoto)
