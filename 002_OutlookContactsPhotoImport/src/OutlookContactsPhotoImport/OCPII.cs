@@ -52,8 +52,7 @@ namespace OutlookContactsPhotoImport {
 
         }
         string OutlookFolderChooser() {
-            string txt = Console.ReadLine();
-            return txt;
+            return Console.ReadLine();
         }
         public void ImportPhotosFromFolder(string PhotoPath, string contactFolder) {
             if(contactFolder == "") {

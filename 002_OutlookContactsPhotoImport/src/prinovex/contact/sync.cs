@@ -128,9 +128,7 @@ namespace prinovex.contact
         }
         string OutlookFolderChooser()
         {
-            string choice = Console.ReadLine();
-
-            return choice;
+            return Console.ReadLine();
         }
         Microsoft.Office.Interop.Outlook.MAPIFolder OutlookGetFolder(string contactFolder)
         {
@@ -191,7 +189,7 @@ namespace prinovex.contact
             // handed to photo.automatch together with the photo folder.
             foreach (Microsoft.Office.Interop.Outlook.ContactItem contact in outlookItems.OfType<Microsoft.Office.Interop.Outlook.ContactItem>())
             {
-                photo.automatch( (contact), PhotoPath);
+                photo.automatch(contact, PhotoPath);
             }
 
         }
