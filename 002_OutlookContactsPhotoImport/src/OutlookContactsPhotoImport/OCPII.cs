@@ -119,12 +119,12 @@ namespace OutlookContactsPhotoImport {
                     }
 
                     //Company Company
-                    string firstPicturedCategory = "";
+                    string companyName = "";
                     // The company is tried only when no picture was found for the person's name.
                     if(!changed && item.CompanyName != null) {
-                        firstPicturedCategory = item.CompanyName.Trim();
-                        if(firstPicturedCategory != "" && File.Exists(PhotoPath + "\\" + firstPicturedCategory + ".jpg")) {
-                            item.AddPicture(PhotoPath + "\\" + firstPicturedCategory + ".jpg");
+                        companyName = item.CompanyName.Trim();
+                        if(companyName != "" && File.Exists(PhotoPath + "\\" + companyName + ".jpg")) {
+                            item.AddPicture(PhotoPath + "\\" + companyName + ".jpg");
                             changed = true;
                         }
                     }
@@ -133,9 +133,9 @@ namespace OutlookContactsPhotoImport {
                         // "Clients.jpg" and then "VIP.jpg". The loop stops at the first category
                         // that has a file.
                         for(int i = 0; i < item.Categories.Split(';').Length && !changed; i++) {
-                            firstPicturedCategory = item.Categories.Split(';')[i].Trim();
-                            if(firstPicturedCategory != "" && File.Exists(PhotoPath + "\\" + firstPicturedCategory + ".jpg")) {
-                                item.AddPicture(PhotoPath + "\\" + firstPicturedCategory + ".jpg");
+                            companyName = item.Categories.Split(';')[i].Trim();
+                            if(companyName != "" && File.Exists(PhotoPath + "\\" + companyName + ".jpg")) {
+                                item.AddPicture(PhotoPath + "\\" + companyName + ".jpg");
                                 changed = true;
                             }
                         }
@@ -145,7 +145,7 @@ namespace OutlookContactsPhotoImport {
                     if(item.HasPicture) {
                         item.Save();
                     } else {
-                        Console.WriteLine("-(" + FileName + ")(" + firstPicturedCategory + ")");
+                        Console.WriteLine("-(" + FileName + ")(" + companyName + ")");
                     }
 
                 } catch(System.Exception e) {
